@@ -63,9 +63,9 @@ namespace SerialPortConsole
 
                 foreach (var b in buffer)
                 {
-                    // A byte prints as at most three digits (255), so padding to three keeps the
-                    // values in aligned columns.
-                    Console.Write("{0}", b.ToString().PadRight(3));
+                    // A byte prints as at most three digits (255), so padding to four keeps the
+                    // values in aligned columns, each followed by at least one space.
+                    Console.Write("{0}", b.ToString().PadRight(4));
                 }
             }
             catch (Exception ex)
