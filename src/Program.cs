@@ -16,6 +16,8 @@ namespace SerialPortConsole
             bool isValidBaud = false;
 
             string[] ports = ListSerialPorts();
+            if (ports.Count() == 0)
+                return;
 
             while (!isValidPort)
             {
@@ -59,7 +61,7 @@ namespace SerialPortConsole
             try
             {
                 var buffer = new byte[sp.BytesToRead];
-                var count = sp.Read(buffer, 0, sp.BytesToRead);
+                var count = sp.Read(buffer, 0, buffer.Length);
 
                 foreach (var b in buffer)
                 {
@@ -111,7 +113,7 @@ namespace SerialPortConsole
 
             // Parses directly into the static baud field, which the SerialPort constructor reads
             // after this loop exits.
-            if (int.TryParse(response, out baud))
+            if (int.TryParse(response, out baud) && baud >= 2400 && baud <= 1000000)
                 return true;
             else
             {
