@@ -61,7 +61,7 @@ namespace SerialPortConsole
             try
             {
                 var buffer = new byte[sp.BytesToRead];
-                var count = sp.Read(buffer, 0, buffer.Length);
+                sp.Read(buffer, 0, buffer.Length);
 
                 foreach (var b in buffer)
                 {
