@@ -97,11 +97,11 @@ namespace SerialPortConsole
         {
             Console.Write("Enter a port ID and press enter: ");
             string response = Console.ReadLine();
-            int port = 0;
+            int portId = 0;
 
             // A non-numeric entry returns -1, which the range check in Main rejects.
-            if (int.TryParse(response, out port))
-                return port;
+            if (int.TryParse(response, out portId))
+                return portId;
             else
                 return -1;
         }
